@@ -107,6 +107,7 @@ root_command.Add(apply_dotfiles_command);
 root_command.Add(apply_library_devguides_command);
 root_command.Add(apply_standard_docs_command);
 
-// Each action sets Environment.ExitCode instead of returning a value. The return here is whatever
-// InvokeAsync yields, which the shown code never sets directly.
-return await root_command.Parse(args).InvokeAsync();
+// Each action sets Environment.ExitCode instead of returning a value, so when InvokeAsync yields 0
+// the exit code comes from there.
+var exit_code = await root_command.Parse(args).InvokeAsync();
+return exit_code != 0 ? exit_code : Environment.ExitCode;
