@@ -35,9 +35,10 @@ public abstract class CliCodingAgent(string working_directory, string? cli_path,
 		foreach (var argument in arguments)
 			start_info.ArgumentList.Add(argument);
 
+		Process process;
 		try
 		{
-			_process = Process.Start(start_info)!;
+			process = _process = Process.Start(start_info)!;
 		}
 		catch (Win32Exception ex)
 		{
@@ -46,11 +47,11 @@ public abstract class CliCodingAgent(string working_directory, string? cli_path,
 		}
 
 		// The prompt travels as an argument, so the CLI gets an empty standard input.
-		_process.StandardInput.Close();
-		var output_task = _process.StandardOutput.ReadToEndAsync(cancellation_token);
+		process.StandardInput.Close();
+		var output_task = process.StandardOutput.ReadToEndAsync(cancellation_token);
 		try
 		{
-			await _process.WaitForExitAsync(cancellation_token);
+			await process.WaitForExitAsync(cancellation_token);
 		}
 		catch (OperationCanceledException)
 		{
@@ -58,7 +59,7 @@ public abstract class CliCodingAgent(string working_directory, string? cli_path,
 			throw;
 		}
 
-		return (_process.ExitCode, await output_task);
+		return (process.ExitCode, await output_task);
 	}
 
 	/// <summary>
