@@ -125,7 +125,7 @@ namespace AiDocs
                 if (!ok)
                 {
                     Console.ForegroundColor = ConsoleColor.Red;
-                    await Console.Error.WriteLineAsync($"Failed to add docs to solution file.");
+                    await Console.Error.WriteLineAsync("Failed to add docs to solution file.");
                     Console.ResetColor();
                     return false;
                 }
@@ -313,7 +313,7 @@ namespace AiDocs
         private async Task<bool> AddDocsToSolutionAsync(CancellationToken cancellation_token)
         {
             Console.ForegroundColor = ConsoleColor.Yellow;
-            Console.WriteLine($"  Adding devguide docs to solution file");
+            Console.WriteLine("  Adding devguide docs to solution file");
             Console.ResetColor();
 
             string prompt = """

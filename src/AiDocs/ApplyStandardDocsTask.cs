@@ -67,7 +67,7 @@ namespace AiDocs
                 if (!ok)
                 {
                     Console.ForegroundColor = ConsoleColor.Red;
-                    await Console.Error.WriteLineAsync($"Failed to add docs to solution file.");
+                    await Console.Error.WriteLineAsync("Failed to add docs to solution file.");
                     Console.ResetColor();
                     return false;
                 }
@@ -82,7 +82,7 @@ namespace AiDocs
                 if (!ok)
                 {
                     Console.ForegroundColor = ConsoleColor.Red;
-                    await Console.Error.WriteLineAsync($"Failed to update README.md.");
+                    await Console.Error.WriteLineAsync("Failed to update README.md.");
                     Console.ResetColor();
                     return false;
                 }
@@ -182,7 +182,7 @@ namespace AiDocs
         private async Task<bool> AddDocsToSolutionAsync(CancellationToken cancellation_token)
         {
             Console.ForegroundColor = ConsoleColor.Yellow;
-            Console.WriteLine($"  Adding docs to solution file");
+            Console.WriteLine("  Adding docs to solution file");
             Console.ResetColor();
 
             // Unlike the devguide variant, this prompt also adds AGENTS.md from the root and lets
@@ -223,7 +223,7 @@ namespace AiDocs
         private async Task<bool> UpdateReadmeAsync(CancellationToken cancellation_token)
         {
             Console.ForegroundColor = ConsoleColor.Yellow;
-            Console.WriteLine($"  Inspecting and updating README.md");
+            Console.WriteLine("  Inspecting and updating README.md");
             Console.ResetColor();
 
             string readme_path = Path.Combine(_working_directory, "README.md");
