@@ -71,14 +71,14 @@ public static class AgentFactory
 		var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 		// Only these fixed paths are checked; PATH is not searched. A CLI installed elsewhere
 		// needs an explicit --agent, and the exact file name must exist, with no extension.
-		var home_candidates = new[]
+		var candidates = new[]
 		{
 			Path.Combine(home, ".local", "bin", name),
 			"/usr/local/bin/" + name,
 			"/opt/homebrew/bin/" + name,
 		};
 
-		foreach (var candidate in home_candidates)
+		foreach (var candidate in candidates)
 		{
 			if (File.Exists(candidate))
 				return true;
